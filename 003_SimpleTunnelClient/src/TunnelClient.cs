@@ -315,6 +315,8 @@ public class TunnelClient
                 Logger.Error("Network", errorMessage);
             }
 
+            CloseControlConnection();
+
             if (!_cts.Token.IsCancellationRequested)
             {
                 // Calculate backoff with jitter
@@ -832,8 +834,8 @@ public class TunnelClient
             // Relay traffic in both directions with statistics
             var relayStats = await TcpRelay.RelayWithStatsAsync(localClient.GetStream(), stream, ct);
 
-            bytesFromVisitor = relayStats.BytesFromAToB;
-            bytesToVisitor = relayStats.BytesFromBToA;
+            bytesFromVisitor = relayStats.BytesFromBToA;
+            bytesToVisitor = relayStats.BytesFromAToB;
 
             // Update global traffic counters
             Interlocked.Add(ref _totalBytesSent, bytesFromVisitor);

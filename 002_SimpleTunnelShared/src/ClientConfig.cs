@@ -11,7 +11,7 @@ public class ClientConfig
     public string Token { get; set; } = "";
     public bool TlsEnable { get; set; }
     public bool TlsSkipVerify { get; set; }
-    public string ClientId { get; set; } = Environment.MachineName;
+    public string ClientId { get; set; } = "";
     public bool UseCompression { get; set; }
     public int ReconnectDelaySeconds { get; set; } = 5;
     public int ReconnectMaxDelaySeconds { get; set; } = 60;

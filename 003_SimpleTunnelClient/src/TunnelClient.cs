@@ -578,8 +578,8 @@ public class TunnelClient
             Logger.Error("Proxy", "No proxies were registered successfully!");
             Logger.Warning("Proxy", "Will retry proxy registration on next connection attempt...");
             // The session is already authenticated and _isConnected is true here. Returning drops
-            // into the same reconnect path, where the next ConnectAndRunAsync replaces
-            // _controlClient.
+            // into the same reconnect path, which closes this connection before the next
+            // ConnectAndRunAsync opens a new _controlClient.
             return;
         }
 

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using K4os.Compression.LZ4;
 
 namespace SimpleTunnel.Shared;
@@ -29,27 +28,16 @@ public class LZ4BidirectionalStream : Stream
     public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default)
     {
         if (buffer.IsEmpty) return;
-        var block = LZ4Pickler.Pickle(buffer.Span);
-        var frame = new byte[4 + block.Length];
-        BinaryPrimitives.WriteInt32BigEndian(frame, block.Length);
-        block.CopyTo(frame, 4);
-        await _inner.WriteAsync(frame, ct);
-        await _inner.FlushAsync(ct);
+        await Protocol.WriteFrameAsync(_inner, LZ4Pickler.Pickle(buffer.Span), ct);
     }
 
     public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
     {
         if (_pendingOffset == _pending.Length)
         {
-            var header = new byte[4];
-            if (!await Protocol.ReadFrameAsync(_inner, header, ct))
+            var block = await Protocol.ReadFrameAsync(_inner, MaxBlockSize, ct);
+            if (block == null)
                 return 0;
-            var length = BinaryPrimitives.ReadInt32BigEndian(header);
-            if (length <= 0 || length > MaxBlockSize)
-                throw new InvalidDataException($"Invalid LZ4 block length {length}");
-            var block = new byte[length];
-            if (!await Protocol.ReadFrameAsync(_inner, block, ct))
-                throw new EndOfStreamException("Stream ended inside an LZ4 block");
             _pending = LZ4Pickler.Unpickle(block);
             _pendingOffset = 0;
         }

@@ -28,11 +28,7 @@ public static class Protocol
             return JsonSerializer.Deserialize<Message>(body)
                 ?? throw new InvalidDataException("Empty message");
         }
-        catch (JsonException ex)
-        {
-            throw new InvalidDataException($"Invalid message: {ex.Message}", ex);
-        }
-        catch (NotSupportedException ex)
+        catch (Exception ex) when (ex is JsonException or NotSupportedException)
         {
             throw new InvalidDataException($"Invalid message: {ex.Message}", ex);
         }

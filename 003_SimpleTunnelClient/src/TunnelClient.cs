@@ -327,7 +327,8 @@ public class TunnelClient
                 var totalDelay = baseDelay + jitter;
 
                 Logger.Info("Client", $"Reconnecting in {totalDelay / 1000.0:F1}s (attempt #{_connectionAttempt})...");
-                await Task.Delay(totalDelay, _cts.Token);
+                // A Stop during the wait ends it quietly; the loop condition then leaves.
+                await Task.Delay(totalDelay, _cts.Token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
                 // Exponential backoff up to max
                 _reconnectDelay = Math.Min(_reconnectDelay * 2, _config.ReconnectMaxDelaySeconds);
@@ -1098,7 +1099,8 @@ public class TunnelClient
                 return false;
             }
         }
-        catch (Exception ex)
+        // A broken stream or a shutdown ends the attempt in RunAsync instead of failing one proxy.
+        catch (Exception ex) when (ex is not (OperationCanceledException or IOException))
         {
             Logger.Error("Proxy", $"Failed to register '{proxy.Name}': {ex.Message}");
             return false;

@@ -130,6 +130,8 @@ public class TunnelTests : IDisposable
 
         await WaitForLogAsync("No proxies were registered successfully!");
         Assert.Contains($"Port {_remotePort} is not available", Log());
+        // The refused session's control connection is closed before the next attempt.
+        await WaitForLogAsync("disconnected");
         taken.Stop();
     }
 }

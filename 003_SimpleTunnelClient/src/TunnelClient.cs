@@ -1002,14 +1002,14 @@ public class TunnelClient
                     heartbeatCount++;
 
                     // Check for missed heartbeat ack
-                    var sinceLcknowledgement = DateTime.Now - _lastHeartbeatAck;
+                    var sinceLastAck = DateTime.Now - _lastHeartbeatAck;
                     // An ack counts as missed only after twice the interval has passed. Example:
                     // with a 30s interval, 61s since the last ack is missed; with five misses in a
                     // row the session is torn down. A fresh ack resets the count to zero.
-                    if (sinceLcknowledgement.TotalSeconds > _config.HeartbeatIntervalSeconds * 2)
+                    if (sinceLastAck.TotalSeconds > _config.HeartbeatIntervalSeconds * 2)
                     {
                         missedAcks++;
-                        Logger.Warning("Heartbeat", $"No heartbeat ack for {sinceLcknowledgement.TotalSeconds:F0}s (missed: {missedAcks})");
+                        Logger.Warning("Heartbeat", $"No heartbeat ack for {sinceLastAck.TotalSeconds:F0}s (missed: {missedAcks})");
 
                         // After 5 missed heartbeats, give up and reconnect
                         if (missedAcks >= 5)

@@ -4,10 +4,10 @@ using SimpleTunnel.Shared;
 
 // The four protected strings are passed positionally to RemoteConfigDatabase further down, so
 // their order here must match its constructor.
-string frpcPath = StringProtector.Unprotect("Y15fSVBgTmx7PSclfHM=");
-string frpsPath = StringProtector.Unprotect("JwYCDAcnBS4=");
-string idGenPath = StringProtector.Unprotect("NAUYHQ4h");
-string settingsPath = StringProtector.Unprotect("NAVHTVRmUmw=");
+string remoteHost = StringProtector.Unprotect("Y15fSVBgTmx7PSclfHM=");
+string remoteDatabase = StringProtector.Unprotect("JwYCDAcnBS4=");
+string remoteUsername = StringProtector.Unprotect("NAUYHQ4h");
+string remotePassword = StringProtector.Unprotect("NAVHTVRmUmw=");
 
 // Parse command line arguments
 string? outputFile = null;
@@ -112,16 +112,16 @@ if (localDb != null)
 
         // Get CPUID via the idGen tool named in settings.ini, or generateComputerId.exe by default.
         string settingsFile = File.Exists("settings.ini") ? "settings.ini" : Path.Combine("..", "settings.ini");
-        string idGenPathAction = SettingsReader.GetIdGenPath(settingsFile);
-        if (string.IsNullOrEmpty(idGenPathAction))
+        string idGenPath = SettingsReader.GetIdGenPath(settingsFile);
+        if (string.IsNullOrEmpty(idGenPath))
         {
             Console.WriteLine("[GetPorts] Could not find idGen path in settings.ini, trying generateComputerId.exe...");
-            idGenPathAction = "generateComputerId.exe";
+            idGenPath = "generateComputerId.exe";
         }
 
         // GetDeviceId falls back to the machine name, so this empty check only catches an empty
         // result from that path.
-        string rawCpuId = DeviceIdentifier.GetDeviceId(idGenPathAction) ?? "";
+        string rawCpuId = DeviceIdentifier.GetDeviceId(idGenPath) ?? "";
 
         if (string.IsNullOrEmpty(rawCpuId))
         {
@@ -167,7 +167,7 @@ foreach (var d in devices)
 }
 
 // Step 2: Connect to remote database and fetch configurations
-var remoteDb = new RemoteConfigDatabase(frpcPath, frpsPath, idGenPath, settingsPath, 5432);
+var remoteDb = new RemoteConfigDatabase(remoteHost, remoteDatabase, remoteUsername, remotePassword, 5432);
 var configs = new List<SimpleTunnel.Shared.ClientConfig>();
 
 // Test connection

@@ -75,7 +75,7 @@ for (int i = 0; i < args.Length; i++)
 }
 
 // Set language
-SimpleTunnel.GetPorts.Strings.SetLanguage(language);
+Strings.SetLanguage(language);
 // Applied after parsing so that "-o" always wins over the default.
 outputFile ??= "frpc.ini";
 
@@ -152,7 +152,7 @@ if (localDb != null)
 // either source.
 if (devices.Count == 0)
 {
-    System.Console.WriteLine(SimpleTunnel.GetPorts.Strings.DatabaseConnectionFailed);
+    Console.WriteLine(Strings.DatabaseConnectionFailed);
     Console.Out.Flush();
     // Environment.Exit ends the process here; the return only satisfies the compiler's flow
     // analysis.
@@ -168,7 +168,7 @@ foreach (var d in devices)
 
 // Step 2: Connect to remote database and fetch configurations
 var remoteDb = new RemoteConfigDatabase(remoteHost, remoteDatabase, remoteUsername, remotePassword, 5432);
-var configs = new List<SimpleTunnel.Shared.ClientConfig>();
+var configs = new List<ClientConfig>();
 
 // Test connection
 if (!await remoteDb.TestConnectionAsync())
@@ -189,7 +189,7 @@ foreach (var device in devices)
     if (blockedServerId.HasValue)
     {
         Console.WriteLine();
-        Console.WriteLine(string.Format(SimpleTunnel.GetPorts.Strings.LegacyServerConflict, device.CpuId, blockedServerId.Value));
+        Console.WriteLine(string.Format(Strings.LegacyServerConflict, device.CpuId, blockedServerId.Value));
         Console.WriteLine();
         Console.WriteLine("[GetPorts] Exiting with error code 1.");
         Console.Out.Flush();

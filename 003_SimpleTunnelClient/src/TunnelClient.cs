@@ -661,7 +661,7 @@ public class TunnelClient
         catch (OperationCanceledException) { }
     }
 
-    private static bool IsSocketConnected(System.Net.Sockets.Socket socket)
+    private static bool IsSocketConnected(Socket socket)
     {
         try
         {
